@@ -64,9 +64,9 @@ namespace NationalInstruments.Config.MAX
 		}
 		private bool CredentialsMatchCurrent(string username, string password, string netscapeCookie)
 		{
-			// Password and cookie are compared case-insensitively, so credentials differing only
-			// in letter case count as unchanged and no new session is built.
-			return this._currentNIAuthenticator != null && string.Equals(this._currentNIAuthenticator.Username, username, StringComparison.InvariantCultureIgnoreCase) && string.Equals(this._currentNIAuthenticator.Password, password, StringComparison.InvariantCultureIgnoreCase) && string.Equals(this._currentCookieString, netscapeCookie, StringComparison.InvariantCultureIgnoreCase);
+			// The user name is compared case-insensitively; password and cookie are case-sensitive,
+			// so a change of letter case in either builds a new session.
+			return this._currentNIAuthenticator != null && string.Equals(this._currentNIAuthenticator.Username, username, StringComparison.InvariantCultureIgnoreCase) && string.Equals(this._currentNIAuthenticator.Password, password, StringComparison.Ordinal) && string.Equals(this._currentCookieString, netscapeCookie, StringComparison.Ordinal);
 		}
 		private NIAuthenticator CurrentAuthenticator
 		{
