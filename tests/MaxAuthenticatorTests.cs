@@ -63,6 +63,9 @@ namespace NationalInstruments.Config.MAX.Tests
 			this._authenticator.ChangeCredentials("admin", "Secret", NetscapeCookie, "AQI=", "AwQ=");
 			Assert.NotSame(session, NIAuthenticator.Instance);
 			Assert.Equal("Secret", this._authenticator.Password);
+			session = NIAuthenticator.Instance;
+			this._authenticator.ChangeCredentials("admin", "Secret", NetscapeCookie.Replace("abc", "ABC"), "AQI=", "AwQ=");
+			Assert.NotSame(session, NIAuthenticator.Instance);
 			this._authenticator.ChangeCredentials("admin", "secret", "session=abc", null, null);
 			Assert.Null(this._authenticator.Username);
 			Assert.Equal(this._target, this._authenticator.HostUri);
