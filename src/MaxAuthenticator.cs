@@ -188,27 +188,27 @@ namespace NationalInstruments.Config.MAX
 		}
 		private void Authenticator_PermissionsChanged(object sender, PermissionsChangedEventArgs args)
 		{
-			bool flag = false;
-			List<Permission> list = new List<Permission>(args.Permissions);
+			bool changed = false;
+			List<Permission> newPermissions = new List<Permission>(args.Permissions);
 			// The two loops compare the lists as sets in both directions; ordering differences
 			// alone never raise the event.
 			if (this.PermissionsAreKnown)
 			{
-				foreach (Permission permission in list)
+				foreach (Permission permission in newPermissions)
 				{
 					if (!this._permissions.Contains(permission))
 					{
-						flag = true;
+						changed = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!changed)
 				{
-					foreach (Permission permission2 in this._permissions)
+					foreach (Permission permission in this._permissions)
 					{
-						if (!list.Contains(permission2))
+						if (!newPermissions.Contains(permission))
 						{
-							flag = true;
+							changed = true;
 							break;
 						}
 					}
@@ -218,16 +218,16 @@ namespace NationalInstruments.Config.MAX
 			{
 				// The first report always raises the event, even if it is empty, and marks
 				// permissions as known.
-				flag = true;
+				changed = true;
 				this.PermissionsAreKnown = true;
 			}
-			if (flag)
+			if (changed)
 			{
 				// Before the first report _permissions is null, so subscribers get an empty array
 				// as the old set instead of null.
 				List<Permission> oldPermissions = (this._permissions == null) ? new List<Permission>() : this._permissions;
-				this._permissions = list;
-				this.OnPermissionsChanged(oldPermissions, list);
+				this._permissions = newPermissions;
+				this.OnPermissionsChanged(oldPermissions, newPermissions);
 			}
 		}
 		public WebRequest CreateWebRequest(Uri uri)
