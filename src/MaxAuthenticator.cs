@@ -79,7 +79,7 @@ namespace NationalInstruments.Config.MAX
 			{
 				// Each assignment subscribes again; assigning the same instance twice would raise
 				// this handler twice per change.
-				value.PermissionsChanged += new NIAuthenticator.PermissionsChangedEventHandler(this.Authenticator_PermissionsChanged);
+				value.PermissionsChanged += this.Authenticator_PermissionsChanged;
 				this._currentNIAuthenticator = value;
 			}
 		}
@@ -182,8 +182,7 @@ namespace NationalInstruments.Config.MAX
 		{
 			if (this.PermissionsChanged != null)
 			{
-				MaxPermissionsChangedEventArgs e = new MaxPermissionsChangedEventArgs(oldPermissions.ToArray(), newPermissions.ToArray());
-				this.PermissionsChanged(this, e);
+				this.PermissionsChanged(this, new MaxPermissionsChangedEventArgs(oldPermissions.ToArray(), newPermissions.ToArray()));
 			}
 		}
 		private void Authenticator_PermissionsChanged(object sender, PermissionsChangedEventArgs args)
@@ -232,8 +231,7 @@ namespace NationalInstruments.Config.MAX
 		}
 		public WebRequest CreateWebRequest(Uri uri)
 		{
-			Uri hostUri = this.HostUri;
-			if (Uri.Compare(uri, hostUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.InvariantCultureIgnoreCase) != 0)
+			if (Uri.Compare(uri, this.HostUri, UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.InvariantCultureIgnoreCase) != 0)
 			{
 				throw new InvalidOperationException("Cannot create the authenticated web request. The scheme, server, and port must match the authenticator's HostUri");
 			}
